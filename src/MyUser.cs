@@ -303,14 +303,14 @@ namespace LogonTimerService
                                 if (!name.Equals("ToBeRemoved"))
                                 users.Add(new MyUser(item, Convert.ToInt32(subKey.GetValue("dailyLimit")),
                                     Convert.ToInt32(subKey.GetValue("sessionLimit")),
-                                    Convert.ToInt32(subKey.GetValue("minReccessTime")), name));
+                                    Convert.ToInt32(subKey.GetValue("minRecessTime")), name));
                             }
                             else {
                                 if (!name.Equals("ToBeRemoved"))
                                 {
                                     temp_user.dailyUsageLimit = Convert.ToInt32(subKey.GetValue("dailyLimit"));
                                     temp_user.sessionTimeLimit = Convert.ToInt32(subKey.GetValue("sessionLimit"));
-                                    temp_user.minRecessTime = Convert.ToInt32(subKey.GetValue("minReccessTime"));
+                                    temp_user.minRecessTime = Convert.ToInt32(subKey.GetValue("minRecessTime"));
                                 }
                                 else
                                 {
@@ -347,7 +347,7 @@ namespace LogonTimerService
                         // PopulateUserInfo need when reading them back.
                         subKey.SetValue("dailyLimit", item.dailyUsageLimit);
                         subKey.SetValue("sessionLimit", item.sessionTimeLimit);
-                        subKey.SetValue("minReccessTime", item.minRecessTime);
+                        subKey.SetValue("minRecessTime", item.minRecessTime);
                         subKey.SetValue("dailyUsage", item.dailyUsage);
                         subKey.SetValue("sessionUsage", item.sessionTime);
                         subKey.SetValue("recessTime", item.RecessTime);
