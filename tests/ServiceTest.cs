@@ -156,12 +156,24 @@ namespace LogonTimerService.Tests
         }
 
         /// <summary>
-        /// Waits up to ten seconds for what the service does on an event log entry.
+        /// Waits up to ten seconds for what the service does on an event log entry. Mono cannot
+        /// read an entry that is still being written, so a condition that reads the log may throw
+        /// and is asked again.
         /// </summary>
         protected static void waitFor(Func<bool> condition)
         {
-            for (int i = 0; i < 100 && !condition(); i++)
+            for (int i = 0; i < 100; i++)
+            {
+                try
+                {
+                    if (condition())
+                        return;
+                }
+                catch (NullReferenceException)
+                {
+                }
                 Thread.Sleep(100);
+            }
         }
     }
 }
