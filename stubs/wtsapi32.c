@@ -56,9 +56,10 @@ int WTSQuerySessionInformation(void *hServer, int sessionId, int infoClass, char
 {
     int ids[MAX_SESSIONS];
     char users[MAX_SESSIONS][256];
-    int count = readSessions(ids, users);
+    int count;
     if (infoClass != WTSUserName)
         return 0;
+    count = readSessions(ids, users);
     for (int i = 0; i < count; i++)
     {
         if (ids[i] == sessionId)

@@ -111,11 +111,12 @@ namespace ServiceControlManager
             string line;
             while ((line = Console.ReadLine()) != null)
             {
-                if (line.Trim().Length == 0)
+                line = line.Trim();
+                if (line.Length == 0)
                     continue;
                 Console.WriteLine(Control(service, line));
                 // The service process ends after a stop or a shutdown.
-                if (line.Trim() == "stop" || line.Trim() == "shutdown")
+                if (line == "stop" || line == "shutdown")
                     return;
             }
             Console.WriteLine(Control(service, "stop"));
