@@ -55,6 +55,7 @@ namespace LogonTimerService
                 // The format must match the ParseExact pattern in getLastRunningTime. MMM uses the
                 // current culture's month names in both places.
                 localMachineKey.SetValue("lastSysOffTime", DateTime.Now.ToString("yyyy MMM dd - HH:mm:ss"), RegistryValueKind.String);
+                localMachineKey.Close();
                 
                 return true;
             }
@@ -220,111 +221,118 @@ namespace LogonTimerService
         {
             string debugMsg = "Timer Tick  - Entering state";
 
-            foreach (var item in users)
+            try
             {
-                //Only counts users that are still active (i.e, not logged out).
-                if (item.ifCountUsage)
+                foreach (var item in users)
                 {
-                    item.sessionTime++;
-                    item.dailyUsage++;
-
-                    // With minRecessTime 0 both counters wrap to zero at their limits. With a
-                    // limit of 60 the count goes 59, 60, 0, so the lock checks below cannot fire
-                    // for positive limits.
-                    if (item.minRecessTime == 0)
+                    //Only counts users that are still active (i.e, not logged out).
+                    if (item.ifCountUsage)
                     {
-                        item.sessionTime %= item.sessionTimeLimit;
-                        item.dailyUsage %= item.actualDailyUsageLimit;
-                    }
+                        item.sessionTime++;
+                        item.dailyUsage++;
+
+                        // With minRecessTime 0 both counters wrap to zero at their limits. With a
+                        // limit of 60 the count goes 59, 60, 0, so the lock checks below cannot fire
+                        // for positive limits.
+                        if (item.minRecessTime == 0)
+                        {
+                            item.sessionTime %= item.sessionTimeLimit;
+                            item.dailyUsage %= item.actualDailyUsageLimit;
+                        }
 
 
-                    // The daily and session checks are independent, so one tick can call
-                    // lockSession twice.
-                    if (item.dailyUsage >= item.actualDailyUsageLimit)
-                    {
-                        item.lockSession(7);
-                    }
+                        // The daily and session checks are independent, so one tick can call
+                        // lockSession twice.
+                        if (item.dailyUsage >= item.actualDailyUsageLimit)
+                        {
+                            item.lockSession(7);
+                        }
 
-                    if (item.sessionTime >= item.sessionTimeLimit)
-                    {
-                        item.lockSession(6);
-                    }
-                    //Three minutes before session or daily limit exceeds
-                    else if (item.sessionTimeLimit - item.sessionTime == 3 || item.actualDailyUsageLimit - item.dailyUsage == 3)
-                    {
-                        // Counters step by exactly one per tick, so this fires once. It is checked
-                        // first, so the one-minute warnings below are skipped whenever either
-                        // limit is exactly three minutes away.
-                        item.showMessage("Warning", "You have been using computer for a while, why don't you save your work and take a break?");
-                    }
+                        if (item.sessionTime >= item.sessionTimeLimit)
+                        {
+                            item.lockSession(6);
+                        }
+                        //Three minutes before session or daily limit exceeds
+                        else if (item.sessionTimeLimit - item.sessionTime == 3 || item.actualDailyUsageLimit - item.dailyUsage == 3)
+                        {
+                            // Counters step by exactly one per tick, so this fires once. It is checked
+                            // first, so the one-minute warnings below are skipped whenever either
+                            // limit is exactly three minutes away.
+                            item.showMessage("Warning", "You have been using computer for a while, why don't you save your work and take a break?");
+                        }
 
-                    //One minutes before session limit exceeds
+                        //One minutes before session limit exceeds
+                        else
+                        {
+                            if (item.sessionTimeLimit - item.sessionTime == 1)
+                            {
+                                item.showMessage("Warning", "Your session will be lock. Reason code: " + ((int)6).ToString() + MyUser.strReason);
+                            }
+
+                            //One minutes before daily limit exceeds.
+                            if (item.actualDailyUsageLimit - item.dailyUsage == 1)
+                            {
+                                item.showMessage("Warning", "Your session will be lock. Reason code: " + ((int)7).ToString() + MyUser.strReason);
+                            }
+                        }  
+                    }
+                
                     else
                     {
-                        if (item.sessionTimeLimit - item.sessionTime == 1)
+                        //If this though is not for resetting the time, then user will be able to reset timer but avoid timeout by simply
+                        //lcok and unlock his computer in a short period of time.
+             
+                        item.RecessTime++;
+                        // With no configured minimum, a fixed break of more than 10 minutes (11 idle
+                        // ticks) clears the session.
+                        if (item.minRecessTime == 0)
                         {
-                            item.showMessage("Warning", "Your session will be lock. Reason code: " + ((int)6).ToString() + MyUser.strReason);
+                            if (item.RecessTime > 10)
+                            {
+                                item.sessionTime = 0;
+                            }
                         }
 
-                        //One minutes before daily limit exceeds.
-                        if (item.actualDailyUsageLimit - item.dailyUsage == 1)
-                        {
-                            item.showMessage("Warning", "Your session will be lock. Reason code: " + ((int)7).ToString() + MyUser.strReason);
-                        }
-                    }  
-                }
-                
-                else
-                {
-                    //If this though is not for resetting the time, then user will be able to reset timer but avoid timeout by simply
-                    //lcok and unlock his computer in a short period of time.
-             
-                    item.RecessTime++;
-                    // With no configured minimum, a fixed break of more than 10 minutes (11 idle
-                    // ticks) clears the session.
-                    if (item.minRecessTime == 0)
-                    {
-                        if (item.RecessTime > 10)
+                        else if (item.RecessTime >= item.minRecessTime)
                         {
                             item.sessionTime = 0;
-                        }
-                    }
-
-                    else if (item.RecessTime >= item.minRecessTime)
-                    {
-                        item.sessionTime = 0;
                         
-                    }
-                }            
+                        }
+                    }            
 
-                // A session longer than the minutes since midnight started before midnight. At
-                // 00:20 with sessionTime 45, daily usage restarts at zero. This runs for idle
-                // users too.
-                if (item.sessionTime > DateTime.Now.TimeOfDay.TotalMinutes)
+                    // A session longer than the minutes since midnight started before midnight. At
+                    // 00:20 with sessionTime 45, daily usage restarts at zero, once: usage counted
+                    // since then stays below the minutes since midnight. This runs for idle users
+                    // too.
+                    if (item.sessionTime > DateTime.Now.TimeOfDay.TotalMinutes && item.dailyUsage > DateTime.Now.TimeOfDay.TotalMinutes)
+                    {
+                        item.dailyUsage = 0;
+                    }
+                }
+
+                // Saved every tick, so a crash or power loss costs at most one minute of counted
+                // usage.
+                MyUser.WriteUserInfo(users, true);
+                // Stamped every tick so that initializeUsersUsages after a restart or resume measures
+                // from the last tick.
+                saveLastRunningTime();
+                foreach (var item in users)
                 {
-                    item.dailyUsage = 0;
+                    debugMsg += "\r\n" + item.ToString();
+                }
+
+                // Logs only on minutes divisible by 3, roughly every third tick.
+                if (DateTime.Now.Minute % 3 == 0)
+                {
+                    EventLog.WriteEntry("LogonTimer", debugMsg, EventLogEntryType.Information, (int)EVENTID.TICKER);
                 }
             }
-
-            // Saved every tick, so a crash or power loss costs at most one minute of counted
-            // usage.
-            MyUser.WriteUserInfo(users, true);
-            // Stamped every tick so that initializeUsersUsages after a restart or resume measures
-            // from the last tick.
-            saveLastRunningTime();
-            foreach (var item in users)
+            finally
             {
-                debugMsg += "\r\n" + item.ToString();
+                // AutoReset is false, so the timer is re-armed only here, after the tick's work is
+                // done or has thrown. Ticks never overlap.
+                timer1.Enabled = true;
             }
-
-            // Logs only on minutes divisible by 3, roughly every third tick.
-            if (DateTime.Now.Minute % 3 == 0)
-            {
-                EventLog.WriteEntry("LogonTimer", debugMsg, EventLogEntryType.Information, (int)EVENTID.TICKER);
-            }
-            // AutoReset is false, so the timer is re-armed only here, after the tick's work is
-            // done. Ticks never overlap.
-            timer1.Enabled = true;
         }
 
 
@@ -585,6 +593,9 @@ namespace LogonTimerService
                     // Must run before the timer restarts, so the first tick sees session times
                     // cleared by a long sleep.
                     this.initializeUsersUsages(ref displayMsg);
+                    // A wake brings both ResumeAutomatic and ResumeSuspend, so the gap is counted
+                    // only once.
+                    this.saveLastRunningTime();
                     
                     timer1.Start();
                     break;

@@ -266,6 +266,10 @@ namespace LogonTimerService
                     }
                 }
 
+            if (UserArray != null)
+                UserArray.Close();
+            if (PendingUsers != null)
+                PendingUsers.Close();
             return returnList;
         }
 
@@ -311,15 +315,17 @@ namespace LogonTimerService
                                     temp_user.dailyUsageLimit = Convert.ToInt32(subKey.GetValue("dailyLimit"));
                                     temp_user.sessionTimeLimit = Convert.ToInt32(subKey.GetValue("sessionLimit"));
                                     temp_user.minRecessTime = Convert.ToInt32(subKey.GetValue("minRecessTime"));
+                                    temp_user.name = name;
                                 }
                                 else
                                 {
                                     users.Remove(temp_user);
-                                    // If the user has no subkey under Current this throws, and the
-                                    // outer catch ends the whole write.
-                                    CurrentKey.DeleteSubKeyTree(item);
+                                    // A user added from Pending and not yet written has no subkey
+                                    // under Current.
+                                    CurrentKey.DeleteSubKeyTree(item, false);
                                 }
                             }
+                            subKey.Close();
                         }
                         // Pending is deleted before the users are written back.
                         Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\LogonMonitor\Pending");
@@ -352,6 +358,7 @@ namespace LogonTimerService
                         subKey.SetValue("sessionUsage", item.sessionTime);
                         subKey.SetValue("recessTime", item.RecessTime);
                         subKey.SetValue("FullName", item.name);
+                        subKey.Close();
                     }
                     catch
                     {
@@ -359,7 +366,8 @@ namespace LogonTimerService
                     }
                 }
 
-
+                PendingKey.Close();
+                CurrentKey.Close();
             }
             catch (Exception e)
             {

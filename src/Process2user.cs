@@ -179,9 +179,11 @@ namespace LogonTimerService
 
             try
             {
-                Process _process = Process.GetProcessById(PID);
-                processHandle_2_SID(_process.Handle, out SID);
-                return true;
+                using (Process _process = Process.GetProcessById(PID))
+                {
+                    processHandle_2_SID(_process.Handle, out SID);
+                    return true;
+                }
             }
             catch
             {
@@ -229,17 +231,26 @@ namespace LogonTimerService
             ConvertStringSidToSid(stringSID, out pSID);
             _use = 0;
 
-            if (LookupAccountSid(null, pSID, userName, ref userCapacity, domainName, ref domainCapacity, out _use))
+            try
             {
+                if (LookupAccountSid(null, pSID, userName, ref userCapacity, domainName, ref domainCapacity, out _use))
+                {
 
-               return domainName.ToString() + "\\" + userName.ToString();
+                    return domainName.ToString() + "\\" + userName.ToString();
+                }
+                else
+                {
+                    // Built from the last Win32 error, which SetLastError on LookupAccountSid
+                    // preserves.
+                    throw new Win32Exception();
+                } 
             }
-            else
+            finally
             {
-                // Built from the last Win32 error, which SetLastError on LookupAccountSid
-                // preserves.
-                throw new Win32Exception();
-            } 
+                // The SID buffer is allocated by ConvertStringSidToSid and must be freed with
+                // LocalFree.
+                LocalFree(pSID);
+            }
 
         }
 

@@ -50,8 +50,9 @@ namespace LogonTimerService.Tests
             Assert.InRange(lastRunningTime(), DateTime.Now.AddMinutes(-1), DateTime.Now);
 
             stampLastRunningTime(DateTime.Now.AddMinutes(-30));
-            control("power ResumeSuspend");
+            control("power ResumeAutomatic");
             Assert.True(timerEnabled);
+            control("power ResumeSuspend");
             Assert.Equal(30, user("alice").RecessTime);
             Assert.Equal(0, user("alice").sessionTime);
             Assert.Equal(30, user("bob").RecessTime);

@@ -121,10 +121,11 @@ namespace LogonTimerService.Tests
         }
 
         /// <summary>
-        /// One minute tick, as the timer raises it.
+        /// One minute tick, as the one-shot timer raises it.
         /// </summary>
         protected void tick()
         {
+            ((System.Timers.Timer)field("timer1")).Enabled = false;
             service.GetType().GetMethod("OnTimedEvent", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { field("timer1"), null });
         }
 
@@ -145,6 +146,18 @@ namespace LogonTimerService.Tests
             if (!EventLog.Exists("Application"))
                 return new string[0];
             return new EventLog("Application").Entries.Cast<EventLogEntry>().Select(e => e.Message).ToArray();
+        }
+
+        /// <summary>
+        /// Puts a folder where Mono writes the Application log's next entry, so that writing it
+        /// fails as on a locked file. Gives the folder, for the test to delete.
+        /// </summary>
+        protected static string blockEventLog()
+        {
+            string log = Path.Combine(folder, "eventlog", "Application");
+            string next = Path.Combine(log, (Directory.GetFiles(log, "*.log").Length + 1) + ".log");
+            Directory.CreateDirectory(next);
+            return next;
         }
 
         /// <summary>

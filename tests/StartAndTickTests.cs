@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Reflection;
 using Xunit;
 
 namespace LogonTimerService.Tests
@@ -47,6 +49,44 @@ namespace LogonTimerService.Tests
             Assert.Contains("Locking session. Reason code: 6", logged());
             Assert.Equal(4, saved("alice", "sessionUsage"));
             Assert.Equal(4, saved("alice", "dailyUsage"));
+            Assert.True(timerEnabled);
+        }
+
+        [Fact]
+        public void TickRearmsTheTimerWhenWritingTheEventLogFails()
+        {
+            configure("alice", 120, 1, 15);
+            setSessions("3 alice\n");
+            stampLastRunningTime(DateTime.Now);
+            start();
+
+            string blocked = blockEventLog();
+            try
+            {
+                Assert.Throws<TargetInvocationException>(() => tick());
+            }
+            finally
+            {
+                Directory.Delete(blocked);
+            }
+            Assert.True(timerEnabled);
+        }
+
+        [Fact]
+        public void TickRestartsTheDailyUsageOnceForASessionThatRunsPastMidnight()
+        {
+            configure("alice", 3000, 3000, 15);
+            setSessions("3 alice\n");
+            stampLastRunningTime(DateTime.Now);
+            start();
+            // More minutes than any day has since midnight.
+            user("alice").sessionTime = 1500;
+            user("alice").dailyUsage = 1500;
+
+            tick();
+            Assert.Equal(0, user("alice").dailyUsage);
+            tick();
+            Assert.Equal(1, user("alice").dailyUsage);
         }
 
         [Fact]

@@ -12,7 +12,10 @@ namespace LogonTimerService.Tests
         {
             configure("alice", 120, 60, 15);
             configure("bob", 120, 60, 15);
+            // Added from Pending at start, so it has no key under Current when it is removed.
+            Registry.LocalMachine.CreateSubKey(@"SOFTWARE\LogonMonitor\Pending\dave").SetValue("FullName", "Dave");
             start();
+            Registry.LocalMachine.CreateSubKey(@"SOFTWARE\LogonMonitor\Pending\dave").SetValue("FullName", "ToBeRemoved");
 
             MyUser.WriteUserInfo(new List<MyUser> { new MyUser("carol", 90, 30, 20, "Carol"), new MyUser("alice", 100, 50, 25, "Alice") }, false);
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\LogonMonitor\Pending\bob").SetValue("FullName", "ToBeRemoved");
