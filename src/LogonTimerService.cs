@@ -156,7 +156,7 @@ namespace LogonTimerService
             // is still the same day.
             if (u.dailyUsage >= u.actualDailyUsageLimit)
             {
-                reasonCode = 7;
+                reasonCode = (int)EVENTID.EXCEED_DAILYLIMIT;
                 msg += "\r\nDaily limit exceeded";
                 u.ifCountUsage = false;
             }
@@ -174,7 +174,7 @@ namespace LogonTimerService
             {
                 // Overwrites reason 7 when both limits are hit, so the lock reports the session
                 // limit.
-                reasonCode = 8;
+                reasonCode = (int)EVENTID.RECCESS_TIME_TOO_SHORT;
                 msg += "\r\nSession limit exceeded";
                 u.ifCountUsage = false;
             }
@@ -245,12 +245,12 @@ namespace LogonTimerService
                         // lockSession twice.
                         if (item.dailyUsage >= item.actualDailyUsageLimit)
                         {
-                            item.lockSession(7);
+                            item.lockSession((int)EVENTID.EXCEED_DAILYLIMIT);
                         }
 
                         if (item.sessionTime >= item.sessionTimeLimit)
                         {
-                            item.lockSession(6);
+                            item.lockSession((int)EVENTID.EXCEED_SESSIONLIMIT);
                         }
                         //Three minutes before session or daily limit exceeds
                         else if (item.sessionTimeLimit - item.sessionTime == 3 || item.actualDailyUsageLimit - item.dailyUsage == 3)
@@ -266,13 +266,13 @@ namespace LogonTimerService
                         {
                             if (item.sessionTimeLimit - item.sessionTime == 1)
                             {
-                                item.showMessage("Warning", "Your session will be lock. Reason code: " + ((int)6).ToString() + MyUser.strReason);
+                                item.showMessage("Warning", "Your session will be lock. Reason code: " + ((int)EVENTID.EXCEED_SESSIONLIMIT).ToString() + MyUser.strReason);
                             }
 
                             //One minutes before daily limit exceeds.
                             if (item.actualDailyUsageLimit - item.dailyUsage == 1)
                             {
-                                item.showMessage("Warning", "Your session will be lock. Reason code: " + ((int)7).ToString() + MyUser.strReason);
+                                item.showMessage("Warning", "Your session will be lock. Reason code: " + ((int)EVENTID.EXCEED_DAILYLIMIT).ToString() + MyUser.strReason);
                             }
                         }  
                     }
