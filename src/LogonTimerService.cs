@@ -343,7 +343,6 @@ namespace LogonTimerService
 
         protected override void OnStart(string[] args)
         {
-            Assembly assem = Assembly.GetExecutingAssembly();
             string appversion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
             EventLog.WriteEntry("LogonTimer", "Starting service " + appversion + "...\nAdded starter timer", EventLogEntryType.Information, (int)EVENTID.START);

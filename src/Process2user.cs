@@ -92,7 +92,6 @@ namespace LogonTimerService
         {
             
 
-            int TOKEN_QUERY = Process2user.TOKEN_QUERY;
             IntPtr _Token = new IntPtr(0);
             bool _GetTokenInformationReturnValue = false;
             SID = "null";
@@ -116,7 +115,6 @@ namespace LogonTimerService
         /// </summary>
         public static void processHandle_2_Token(IntPtr pHandle,out IntPtr token)
         {
-            int TOKEN_QUERY = Process2user.TOKEN_QUERY;
             IntPtr _Token = new IntPtr(0);
             try
             {
@@ -201,11 +199,9 @@ namespace LogonTimerService
 
             if (processHandle_2_SID(pHandle, out _SID))
             {
-                String name ;
                 try
                 {
-                    name = SID_2_Name(_SID, out _use);
-                    return name;
+                    return SID_2_Name(_SID, out _use);
                 }
                 catch (Exception ex)
                {
