@@ -274,11 +274,11 @@ namespace LogonTimerService
         }
 
         /// <summary>
-        /// flag true merges Pending into users, removes users marked for deletion, deletes the
-        /// Pending key and writes every user under Current. flag false writes every user under
+        /// toCurrent true merges Pending into users, removes users marked for deletion, deletes the
+        /// Pending key and writes every user under Current. toCurrent false writes every user under
         /// Pending.
         /// </summary>
-        public static void WriteUserInfo(List<MyUser> users,bool flag)
+        public static void WriteUserInfo(List<MyUser> users,bool toCurrent)
         {
 
             try
@@ -288,7 +288,7 @@ namespace LogonTimerService
                 RegistryKey CurrentKey = Microsoft.Win32.Registry.LocalMachine.
                     CreateSubKey(@"SOFTWARE\LogonMonitor\Current");
 
-                if (flag)
+                if (toCurrent)
                 {
                     if (PendingKey != null)
                     {
@@ -345,7 +345,7 @@ namespace LogonTimerService
                     try
                     {
                         RegistryKey subKey;
-                        if (flag)
+                        if (toCurrent)
                             subKey = CurrentKey.CreateSubKey(item.id);
                         else
                             subKey = PendingKey.CreateSubKey(item.id);
